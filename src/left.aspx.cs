@@ -1,0 +1,15 @@
+using System;
+using System.Web;
+using System.Web.Security;
+using System.Web.UI;
+using System.Web.UI.WebControls;
+using System.Web.UI.WebControls.WebParts;
+using System.Web.UI.HtmlControls;
+using System.Web.SessionState;
+
+public partial class siteadmin_left : MemberPage, IRequiresSessionState
+{
+    protected void Page_Load(object sender, EventArgs e)
+    {
+    }
+}

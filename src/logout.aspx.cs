@@ -1,0 +1,18 @@
+using System;
+using System.Web;
+using System.Web.Security;
+using System.Web.UI;
+using System.Web.UI.WebControls;
+using System.Web.UI.WebControls.WebParts;
+using System.Web.UI.HtmlControls;
+using System.Web.SessionState;
+
+public partial class siteadmin_logout : MemberPage, IRequiresSessionState
+{
+    protected void Page_Load(object sender, EventArgs e)
+    {
+        MemberPage.IsAdminLogin = false;
+        Response.Write("<script>alert('已经成功退出!');top.location.href='login.aspx';</script>");
+    }
+
+}
