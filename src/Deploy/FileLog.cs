@@ -21,7 +21,7 @@ public class FileLog : ICakeLog, IDisposable
     /// <summary>
     /// Reflects the console verbosity.
     /// </summary>
-    public Verbosity Verbosity { get; set; }
+    public Verbosity Verbosity { get => _other.Verbosity; set => _other.Verbosity = value; }
 
     public void Write(Verbosity verbosity, LogLevel level, string format, params object[] args)
     {

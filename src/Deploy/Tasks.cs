@@ -86,7 +86,7 @@ public class StatusTask : AsyncFrostingTask<DeployContext>
             .OrderBy(x => x.state == ServiceState.Running ? 0 : 1)
             .FirstOrDefault();
 
-        string serviceName = versionServiceNamesX.serviceName;
+        string serviceName = versionServiceNamesX.name;
         var state = versionServiceNamesX.state;
 
         string[] ports = [];
@@ -168,7 +168,7 @@ public class StopOtherTask : AsyncFrostingTask<DeployContext>
 
         var serviceNames = (await context.GetTdServices(configName, componentName, "*", canaryLevel))
             .Where(x => x.state == ServiceState.Running)
-            .Select(x => x.serviceName)
+            .Select(x => x.name)
             .ToList();
 
         foreach (string serviceName in serviceNames)
@@ -218,7 +218,7 @@ public class DeployTask : AsyncFrostingTask<DeployContext>
         }
 
         bool skipStartService = context.Arguments.HasArgument("skipStart");
-        await context.InstallTdService(context.GetServiceExecutable(), serviceName, stopOtherServices, username, password, startAfterInstall: !skipStartService);
+        await context.InstallTdService(context.GetServiceExecutable(), serviceName, stopOtherServices, username, password, startService: !skipStartService);
 
         context.ClearServicesCache();
     }

@@ -16,7 +16,7 @@ public class LinuxServiceAbstraction : ISystemServiceAbstraction
         _context = context;
     }
 
-    public async Task<(string Name, string DisplayName, ServiceState State)[]> GetAllServices(string client)
+    public async Task<(string ServiceName, string Name, ServiceState ServiceState)[]> GetAllServices(string client)
     {
         var allServices = await this.GetAllServices_Linux(client);
         var stopped = await this.GetAllServices_LinuxStopped(client);
