@@ -30,6 +30,11 @@ public class StatusTask : AsyncFrostingTask<DeployContext>
 {
     public override async Task RunAsync(DeployContext context)
     {
+        if (string.IsNullOrEmpty(GetServiceName(context)))
+        {
+            return;
+        }
+
         (string serviceName, ServiceState state, string[] ports, double cpu, double mem) = await GetStatusInfo(context);
 
         context.Verbose(string.IsNullOrEmpty(serviceName) ? "no service found" : "service found");
@@ -56,7 +61,7 @@ public class StatusTask : AsyncFrostingTask<DeployContext>
 
     internal static string GetServiceName(DeployContext context)
     {
-        var dirInfo = new DirectoryInfo(context.GetServiceExecutable());
+        var dirInfo = new DirectoryInfo(Path.Combine(context.GetServiceBaseDir().FullPath, context.GetServiceExecutable()));
 
         var parsedDirectory = RegexHelpers.ParseDirectory(dirInfo);
         (string componentName, _, _, string configName, _, _) = parsedDirectory;
@@ -156,7 +161,7 @@ public class StopOtherTask : AsyncFrostingTask<DeployContext>
 {
     public override async Task RunAsync(DeployContext context)
     {
-        var dirInfo = new DirectoryInfo(context.GetServiceExecutable());
+        var dirInfo = new DirectoryInfo(Path.Combine(context.GetServiceBaseDir().FullPath, context.GetServiceExecutable()));
 
         (string componentName, _, var version, string configName, _, string canaryLevel) = RegexHelpers.ParseDirectory(dirInfo);
 
@@ -173,7 +178,7 @@ public class StopOtherTask : AsyncFrostingTask<DeployContext>
 
         foreach (string serviceName in serviceNames)
         {
-            (string properties, _, var currentVersion, _, _, _, string currentCanary) = RegexHelpers.ParseArtifactName(serviceName);
+            (string properties, _, var currentVersion, _, _, string currentCanary, _) = RegexHelpers.ParseArtifactName(serviceName);
 
             if (currentCanary != canaryLevel)
                 continue;
