@@ -35,14 +35,13 @@ public class MemberPage : PageBase
         }
     }
     /// <summary>
-    /// Only the presence of the key counts. Setting it to false still reads back as logged in,
-    /// because any non-null value passes.
+    /// Signed in only while the session holds true; logout sets it to false.
     /// </summary>
     public static bool IsAdminLogin
     {
         get
         {
-            if (HttpContext.Current.Session["yiliadmin"] == null)
+            if (HttpContext.Current.Session["yiliadmin"] == null || !(bool)HttpContext.Current.Session["yiliadmin"])
             {
                 return false;
             }

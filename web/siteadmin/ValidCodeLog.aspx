@@ -1,0 +1,1 @@
+<%@ Page Language="C#" Inherits="siteadmin_ValidCodeLog" ContentType="image/jpeg" %>

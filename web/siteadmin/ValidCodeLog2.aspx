@@ -1,0 +1,1 @@
+<%@ Page Language="C#" Inherits="siteadmin_ValidCodeLog2" ContentType="image/jpeg" %>
