@@ -41,7 +41,8 @@ namespace Sina.Api
         /// </summary>
         public string AuthorizationGet()
         {
-            return VirtualPathUtility.ToAbsolute("~/weibo.axd") + "?oauth_token=" + token;
+            // An absolute address, which Mono's Response.Redirect passes on unchanged.
+            return HttpContext.Current.Request.Url.GetLeftPart(UriPartial.Authority) + VirtualPathUtility.ToAbsolute("~/weibo.axd") + "?oauth_token=" + token;
         }
 
         /// <summary>
