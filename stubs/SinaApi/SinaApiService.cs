@@ -121,8 +121,7 @@ namespace Sina.Api
         /// </summary>
         public string statuses_show(string id)
         {
-            XElement status = Status(Load(), id);
-            return status == null ? null : status.Value;
+            return Show(id);
         }
 
         /// <summary>

@@ -99,6 +99,15 @@ public class AdminTests
     }
 
     [Theory]
+    [InlineData("/App_Data/site.db")]
+    [InlineData("/bin/Web.dll")]
+    [InlineData("/obj/run/nginx.conf")]
+    public void TheSitesPrivateFoldersAreNotServed(string path)
+    {
+        Assert.Equal(System.Net.HttpStatusCode.Forbidden, new Browser().GetRaw(path).StatusCode);
+    }
+
+    [Theory]
     [InlineData("ValidCodeLog.aspx")]
     [InlineData("ValidCodeLog2.aspx")]
     public void ValidCodeIsAJpeg(string page)
