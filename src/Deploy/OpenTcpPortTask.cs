@@ -34,6 +34,6 @@ public class OpenTcpPortTask : FrostingTask
         }
 
         context.Information("SetFirewall {0}:{1}", ruleName, tcpPorts);
-        context.GetServiceAbstraction().SetFirewall(ruleName, tcpPorts);
+        context.GetServiceAbstraction().SetFirewall(ruleName, tcpPorts).GetAwaiter().GetResult();
     }
 }

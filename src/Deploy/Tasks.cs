@@ -268,7 +268,7 @@ public class RestartTask : AsyncFrostingTask<DeployContext>
             if (state == ServiceState.Running)
             {
                 var serviceAbstraction = context.GetServiceAbstraction();
-                await serviceAbstraction.RestartService(serviceName);
+                await serviceAbstraction.StopService(serviceName);
             }
 
             System.Threading.Thread.Sleep(sleepTime(i));

@@ -49,7 +49,8 @@ public static class DeployTool
 
     /// <summary>
     /// A release folder products/&lt;client&gt;/&lt;release&gt; under a new root, with the tool in Deploy/
-    /// and an executable named after the release that listens on the given port.
+    /// and an executable named after the release that listens on the given port and adds a line
+    /// to &lt;executable&gt;.starts each time it starts.
     /// </summary>
     public static string CreateRelease(string root, string client, string release, int port)
     {
@@ -64,6 +65,7 @@ public static class DeployTool
         File.WriteAllText(executable, $"""
             #!/usr/bin/env python3
             import socket, time
+            open(__file__ + '.starts', 'a').write('start\n')
             s = socket.socket()
             s.bind(('127.0.0.1', {port}))
             s.listen()

@@ -56,6 +56,14 @@ public class MachineTests
     }
 
     [Fact]
+    public void AFailingCommandIsReportedWithItsOwnMessage()
+    {
+        var output = Run("--target=Lodctr");
+        Assert.Contains("RunProcess [ERR]: sudo: lodctr: command not found", output);
+        Assert.DoesNotContain("Exception", output);
+    }
+
+    [Fact]
     public void IsElevatedIsTrueForRoot()
     {
         Assert.Contains("IsElevated: true", Run("--target=IsElevated"));

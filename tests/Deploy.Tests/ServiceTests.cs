@@ -63,14 +63,17 @@ public class ServiceTests
     }
 
     [Fact]
-    public void RestartRunsTheServiceAgain()
+    public void RestartRunsTheServiceAgainOnce()
     {
         WithDeployed((toolDir, _) =>
         {
             var pid = MainPid($"Alarm-{_client}-3");
+            var starts = Path.Combine(Path.GetDirectoryName(toolDir)!, "Alarm.starts");
+            Assert.Single(File.ReadAllLines(starts));
             DeployTool.Run(toolDir, "--target=Restart");
             Assert.Contains("Status: Running", Status(toolDir));
             Assert.NotEqual(pid, MainPid($"Alarm-{_client}-3"));
+            Assert.Equal(2, File.ReadAllLines(starts).Length);
         });
     }
 

@@ -478,7 +478,8 @@ namespace Telbezo.Deploy
             // Parameters are joined with spaces and not quoted, so a value with spaces is split
             // into several arguments.
             var command = CliWrap.Cli.Wrap(config.AsSudo ? "/usr/bin/sudo" : config.FileName)
-                .WithArguments(string.Join(" ", parameters));
+                .WithArguments(string.Join(" ", parameters))
+                .WithValidation(CliWrap.CommandResultValidation.None);
 
             if (!string.IsNullOrEmpty(config.WorkingDirectory))
             {
