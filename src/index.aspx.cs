@@ -400,7 +400,7 @@ public partial class index : MemberPage, System.Web.SessionState.IRequiresSessio
                 string sendcontent = StringUtil.ReplaceBadChar(this.dr_option.SelectedValue);
                 string Result = "";
 
-                string weibothstring = (System.Configuration.ConfigurationManager.AppSettings["app_url"].ToString()) + "index.aspx";//微话题
+                string weibothstring = (System.Configuration.ConfigurationManager.AppSettings["app_url"].ToString()) + "/index.aspx";//微话题
                 string startString = " 挤车也是体力活，传授你个挤车秘籍：";//微话题前内容
                 string endString = " 你够强健吗？快来参加伊利营养舒化奶#挤车微挑战# " + weibothstring;//微话题后
 

@@ -33,6 +33,7 @@
             <asp:TextBox ID="statusText" runat="server" TextMode="MultiLine" />
         </div>
         <asp:ImageButton ID="update" runat="server" ImageUrl="images/blank.gif" AlternateText="发布" OnClick="update_Click" />
+        <% if (send_ok == "ok") { %><p>发布成功</p><% } %>
         <asp:Repeater ID="Repeater_UserList" runat="server">
             <ItemTemplate>
                 <div class="post">

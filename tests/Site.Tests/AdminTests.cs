@@ -93,9 +93,13 @@ public class AdminTests
         var user = "q" + Guid.NewGuid().ToString("N")[..8];
         Site.Sql("INSERT INTO QUESTION (QUESTIONID, USERNAME, POSTTIME) VALUES ('2', ?, '2097-05-06 07:08:09')", user);
 
-        var html = Login().Get("/siteadmin/list.aspx").Html;
+        var browser = Login().Get("/siteadmin/list.aspx");
 
-        Assert.Matches($"{user}</td>\\s*<td>你挤车用时多久？</td>\\s*<td>2097-05-06 07:08:09</td>", html);
+        Assert.Matches($"{user}</td>\\s*<td>你挤车用时多久？</td>\\s*<td>2097-05-06 07:08:09</td>", browser.Html);
+
+        // The search button lists the questions again, with one added since.
+        Site.Sql("INSERT INTO QUESTION (QUESTIONID, USERNAME, POSTTIME) VALUES ('2', ?, '2098-05-06 07:08:09')", user + "b");
+        Assert.Contains(user + "b</td>", browser.Post([("SearchBtn", "搜索")]).Html);
     }
 
     [Theory]

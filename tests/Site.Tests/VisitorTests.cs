@@ -63,8 +63,11 @@ public class VisitorTests
         Assert.Equal(["小明", "小红"], rows.Select(r => r[0].GetString()));
         Assert.All(rows, r => Assert.Equal("1", r[1].GetString()));
         Assert.All(rows, r => Assert.Contains(Tip, r[3].GetString()));
-        var statuses = Site.Weibo().Root!.Elements("status").ToDictionary(s => (string)s.Attribute("id")!, s => (string)s.Attribute("to")!);
-        Assert.All(rows, r => Assert.Equal(r[0].GetString(), statuses[r[2].GetString()!]));
+        Assert.All(rows, r => Assert.EndsWith(Site.Address + "/index.aspx", r[3].GetString()));
+        var statuses = Site.Weibo().Root!.Elements("status").ToDictionary(s => (string)s.Attribute("id")!);
+        Assert.All(rows, r => Assert.Equal(r[0].GetString(), (string)statuses[r[2].GetString()!].Attribute("to")!));
+        Assert.All(rows, r => Assert.Equal(r[3].GetString(), statuses[r[2].GetString()!].Value));
+        Assert.Contains("<p>发布成功</p>", browser.Html);
         Assert.Equal(2, Regex.Matches(browser.Html, Regex.Escape(rows[0][3].GetString()![..30] + "。。。")).Count);
     }
 

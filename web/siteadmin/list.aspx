@@ -8,6 +8,7 @@
 </head>
 <body>
     <form id="form1" runat="server">
+        <asp:Button ID="SearchBtn" runat="server" Text="搜索" OnClick="btnSearch_Click" />
         <table>
             <asp:Repeater ID="Repeater_UserList" runat="server">
                 <ItemTemplate>
