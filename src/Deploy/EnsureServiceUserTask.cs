@@ -32,7 +32,7 @@ public class EnsureServiceUserTask : AsyncFrostingTask<DeployContext>
 
             // The account must exist before group membership, rights or impersonation can refer to
             // it.
-            await CreateUserIfNotExists(context, serviceAccountUser, serviceAccountPassword);
+            serviceAccountPassword = await CreateUserIfNotExists(context, serviceAccountUser, serviceAccountPassword);
 
             var adminGroup = await context.GetAdminGroupName();
             if (!await context.IsMemberOfLocalGroup(adminGroup, serviceAccountUser))
@@ -67,9 +67,9 @@ public class EnsureServiceUserTask : AsyncFrostingTask<DeployContext>
 
     /// <summary>
     /// When the user is missing and no password is given, a random 15-character password is used
-    /// and is not returned to the caller.
+    /// and returned to the caller, which logs on with it later.
     /// </summary>
-    private static async Task CreateUserIfNotExists(ICakeContext context, string userName, string password)
+    private static async Task<string> CreateUserIfNotExists(ICakeContext context, string userName, string password)
     {
         var existUser = (await context.GetWindowsUsernames()).Where(x => x.Item1 == userName).Any();
         if (!existUser)
@@ -107,7 +107,7 @@ public class EnsureServiceUserTask : AsyncFrostingTask<DeployContext>
             }
         }
 
-
+        return password;
     }
 
     /// <summary>

@@ -14,8 +14,12 @@ public class ListHostsEntriesTask : AsyncFrostingTask
         var service = context.GetServiceAbstraction();
         var hostsFilename = await service.GetHostsFilename();
 
-        // Unlike the ensure and remove tasks, an empty hosts filename is not checked before
-        // reading.
+        if (string.IsNullOrEmpty(hostsFilename))
+        {
+            context.Error("Failed to read hosts!");
+            return;
+        }
+
         var hostsContent = context.FileReadText(hostsFilename);
 
         var builder = new HostsBuilder(hostsContent);

@@ -65,7 +65,7 @@ public class ListTask : AsyncFrostingTask<DeployContext>
             DeployConstants.PathOfPackages,
             DeployConstants.PathOfTraefikConfig};
 
-        // Throws when the base dir is empty or missing; FillDeploy catches this, FillOk does not.
+        // Throws when the base dir is empty or missing; FillDeploy reports this, FillOk skips.
         return Directory.GetDirectories(_productsPath)
             .Where(x => !skipDirs.Contains(new DirectoryInfo(x).Name, StringComparer.OrdinalIgnoreCase));
     }
@@ -124,16 +124,24 @@ public class ListTask : AsyncFrostingTask<DeployContext>
 
     private void FillOk(ICakeContext context, List<ProductInfo> result)
     {
-        var okFiles = GetPossibleProductDirectories()
+        string[] okFiles = [];
+        try
+        {
+            okFiles = GetPossibleProductDirectories()
             .SelectMany(x => Directory.GetFiles(x, "ok", SearchOption.TopDirectoryOnly))
             .Where(x => !string.IsNullOrEmpty(x))
             .ToArray();
+        }
+        catch (Exception)
+        {
+            // FillDeploy has already reported the error.
+            return;
+        }
 
         foreach (var okFile in okFiles)
         {
-            // The file itself is parsed as a directory, so its own name, not the folder name, is
-            // parsed.
-            var (name, target, version, _, _, canary) = new DirectoryInfo(okFile).ParseDirectory();
+            // The folder holding the file is parsed, as FillDeploy parses the release folder.
+            var (name, target, version, _, _, canary) = new FileInfo(okFile).Directory.ParseDirectory();
             if (!string.IsNullOrEmpty(name) && !string.IsNullOrEmpty(version))
             {
                 context.Debug("found product {0} in {1}", name, okFile);

@@ -13,11 +13,11 @@ public class OpenTcpPortTask : FrostingTask
 {
     public override void Run(ICakeContext context)
     {
-        // A missing rule name is only logged as an error; the firewall call still runs.
         var ruleName = context.Arguments.GetArgument("rulename");
         if (string.IsNullOrEmpty(ruleName))
         {
             context.Error("argument 'rulename' must be provided");
+            return;
         }
 
         var tcpPorts = context.Arguments.GetArgument("ports");

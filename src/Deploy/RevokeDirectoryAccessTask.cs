@@ -65,7 +65,7 @@ public class RevokeDirectoryAccessTask: FrostingTask
 
         // Only Allow rules for the account are gathered; Deny rules stay in place.
         var rules = dSecurity.
-            GetAccessRules(true, true, typeof(NTAccount))
+            GetAccessRules(true, false, typeof(NTAccount))
             .OfType<FileSystemAccessRule>()
             .Where(x => x.AccessControlType == AccessControlType.Allow )
             .Where(x => x.IdentityReference == identity)

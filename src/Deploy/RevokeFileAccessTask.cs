@@ -61,9 +61,9 @@ public class RevokeFileAccessTask :FrostingTask
         // Read the current DirectorySecurity.
         var dSecurity = dInfo.GetAccessControl();
 
-        // Only Allow rules for the account are gathered, inherited ones included.
+        // Only explicit Allow rules for the account are gathered; inherited ones can't be removed here.
         var rules = dSecurity.
-            GetAccessRules(true, true, typeof(NTAccount))
+            GetAccessRules(true, false, typeof(NTAccount))
             .OfType<FileSystemAccessRule>()
             .Where(x => x.AccessControlType == AccessControlType.Allow)
             .Where(x => x.IdentityReference == identity)
@@ -116,7 +116,7 @@ public class RevokeFileAccessTask :FrostingTask
 
         // Only Allow rules for the account are removed; Deny rules stay in place.
         var rules = fSecurity.
-            GetAccessRules(true, true, typeof(NTAccount))
+            GetAccessRules(true, false, typeof(NTAccount))
             .OfType<FileSystemAccessRule>()
             .Where(x => x.AccessControlType == AccessControlType.Allow)
             .Where(x => x.IdentityReference == identity)

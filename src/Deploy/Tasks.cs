@@ -111,7 +111,7 @@ public class StatusTask : AsyncFrostingTask<DeployContext>
                 var systemServiceAbstraction = context.GetServiceAbstraction();
 
                 var category = new PerformanceCounterCategory("Process");
-                var serviceProcess = Process.GetProcessById(await systemServiceAbstraction.GetProcessId(serviceName));
+                using var serviceProcess = Process.GetProcessById(await systemServiceAbstraction.GetProcessId(serviceName));
                 processName = serviceProcess.ProcessName;
 
                 cpuCounter = new PerformanceCounter("Process", "% Processor Time", processName);
@@ -349,7 +349,7 @@ public class InitCertsTask : AsyncFrostingTask<DeployContext>
         handler.ClientCertificateOptions = ClientCertificateOption.Manual;
         handler.ServerCertificateCustomValidationCallback = (httpRequestMessage, cert, certChain, policyErrors) =>
         {
-            return true;
+            return policyErrors == SslPolicyErrors.None;
         };
         using var httpClient = new HttpClient(handler);
 

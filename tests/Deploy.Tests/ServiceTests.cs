@@ -134,6 +134,9 @@ public class ServiceTests
             Assert.Contains($"Service: Alarm;4;Stopped;{clientDir}/Alarm-4;;", list);
             Assert.Equal(2, Regex.Matches(list, "Service: ").Count);
         });
+
+        // Where no client folder is found, List still ends with its markers.
+        Assert.Contains("--- List result end ---", DeployTool.Run(DeployTool.BuildDir, "--target=List", "--basePath=/"));
     }
 
     [Fact]

@@ -11,8 +11,9 @@ public static class ProcessExtensions
     /// </summary>
     public static IList<Process> GetChildProcesses(this Process process)
     {
-        return new ManagementObjectSearcher($"Select * From Win32_Process Where ParentProcessID={process.Id}")
-            .Get()
+        using var searcher = new ManagementObjectSearcher($"Select * From Win32_Process Where ParentProcessID={process.Id}");
+        using var children = searcher.Get();
+        return children
             .Cast<ManagementObject>()
             .Select(mo =>
                 Process.GetProcessById(Convert.ToInt32(mo["ProcessID"])))

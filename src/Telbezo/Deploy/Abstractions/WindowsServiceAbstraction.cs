@@ -25,9 +25,10 @@ public partial class WindowsServiceAbstraction : ISystemServiceAbstraction
     {
         var result = new List<(string ServiceName, string Name, ServiceState ServiceState)>();
 
-        var mos = new ManagementObjectSearcher("SELECT * FROM Win32_Service");
+        using var mos = new ManagementObjectSearcher("SELECT * FROM Win32_Service");
+        using var services = mos.Get();
 
-        foreach (ManagementObject mo in mos.Get().Cast<ManagementObject>())
+        foreach (ManagementObject mo in services.Cast<ManagementObject>())
         {
             var pathName = mo["PathName"]?.ToString();
             // The client name is inserted into the pattern unescaped, so this regex is only a
@@ -232,13 +233,13 @@ public partial class WindowsServiceAbstraction : ISystemServiceAbstraction
         }
         else
         {
-            // ConvertTo-Json emits a bare object for a single connection, and this branch reads it
-            // without the address filter or :: mapping.
+            // ConvertTo-Json emits a bare object for a single connection; it gets the same address
+            // filter and :: mapping as a list.
             var l = JsonSerializerExtensions.DeserializeAnonymousType(output, new { LocalAddress = "", LocalPort = 0 }, null);
-            if (l == null)
+            if (l == null || string.IsNullOrEmpty(l.LocalAddress) || (l.LocalAddress != "::" && !Regex.IsMatch(l.LocalAddress, @"^(?:[0-9]{1,3}\.){3}[0-9]{1,3}$")))
                 return [];
 
-            return [$"{l.LocalAddress}:{l.LocalPort}"];
+            return [$"{(l.LocalAddress == "::" ? "0.0.0.0" : l.LocalAddress)}:{l.LocalPort}"];
         }
     }
 
