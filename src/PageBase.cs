@@ -92,9 +92,10 @@ public class PageBase:Page
     }
     protected void Alert(string msg, string key)
     {
-        // Straight quotes become typographic ones and line breaks become escape sequences, so the
-        // text cannot end the single-quoted JavaScript literal early.
-        string alertMsg = msg.Replace("'", "’").Replace("\r", "\\r").Replace("\n", "\\n");
+        // Backslashes are doubled, straight quotes become typographic ones, line breaks become
+        // escape sequences and "</" becomes "<\/", so the text cannot end the single-quoted
+        // JavaScript literal or the script element early.
+        string alertMsg = msg.Replace("\\", "\\\\").Replace("'", "’").Replace("\r", "\\r").Replace("\n", "\\n").Replace("</", "<\\/");
         Page.ClientScript.RegisterStartupScript(GetType(), key, string.Format("<script>alert('{0}');</script>", alertMsg));
     }
     /// <summary>

@@ -99,7 +99,7 @@ public partial class siteadmin_Prize : AdminPageBase, System.Web.SessionState.IR
         string checkid = Txt.ReplaceHtmlChar(Request["checkInfoID"]);
         string[] str = checkid.Split(',');
         // The first unparsable id or missing row throws and ends the loop. Rows already saved stay
-        // changed, and no alert is shown.
+        // changed, and the failure is shown.
         try
         {
             for (int s = 0; s < str.Length; s++)
@@ -111,7 +111,10 @@ public partial class siteadmin_Prize : AdminPageBase, System.Web.SessionState.IR
             }
             Page.RegisterStartupScript("del", "<script>alert('设置成功');</script>");
         }
-        catch { }
+        catch
+        {
+            Page.RegisterStartupScript("del", "<script>alert('设置失败');</script>");
+        }
         Init_MainPage();
 
     }
@@ -132,7 +135,10 @@ public partial class siteadmin_Prize : AdminPageBase, System.Web.SessionState.IR
             Page.RegisterStartupScript("del", "<script>alert('设置成功');</script>");
 
         }
-        catch { }
+        catch
+        {
+            Page.RegisterStartupScript("del", "<script>alert('设置失败');</script>");
+        }
         Init_MainPage();
 
     }

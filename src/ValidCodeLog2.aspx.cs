@@ -43,7 +43,10 @@ public partial class siteadmin_ValidCodeLog2 : System.Web.UI.Page, IRequiresSess
         int bgBlue = random.Next(175, 223);                                      //背景的颜色
         Graphics g = Graphics.FromImage(vimg);
         g.Clear(Color.White);
-        g.FillRectangle(new SolidBrush(Color.FromArgb(150, bgRed, bgGreen, bgBlue)), 0, 0, width, height);      //填充背景色
+        using (SolidBrush bgBrush = new SolidBrush(Color.FromArgb(150, bgRed, bgGreen, bgBlue)))
+        {
+            g.FillRectangle(bgBrush, 0, 0, width, height);      //填充背景色
+        }
         int p = random.Next(10, 20);
         int lineCount = 5;
         Pen pen = new Pen(Color.FromArgb(bgRed - p, bgGreen - p, bgBlue - p), 2);
@@ -55,6 +58,7 @@ public partial class siteadmin_ValidCodeLog2 : System.Web.UI.Page, IRequiresSess
             int y2 = random.Next() % height;
             g.DrawLine(pen, x1, y1, x2, y2);
         }
+        pen.Dispose();
         string sChars = "1234567890";
         string vcode = "";
         for (int i = 0; i < nLen; i++)
@@ -66,7 +70,10 @@ public partial class siteadmin_ValidCodeLog2 : System.Web.UI.Page, IRequiresSess
             char chNext = sChars[rnd[0] % sChars.Length];
             vcode += chNext;
             int x = random.Next(60, 80);
-            g.DrawString(chNext.ToString(), font, new SolidBrush(Color.FromArgb(bgRed - x + ypos * 2, bgGreen - x + ypos * 2, bgBlue - x + ypos * 2)), xpos, ypos);
+            SolidBrush brush = new SolidBrush(Color.FromArgb(bgRed - x + ypos * 2, bgGreen - x + ypos * 2, bgBlue - x + ypos * 2));
+            g.DrawString(chNext.ToString(), font, brush, xpos, ypos);
+            brush.Dispose();
+            font.Dispose();
         }
         MemoryStream ms = new System.IO.MemoryStream();
         vimg.Save(ms, System.Drawing.Imaging.ImageFormat.Jpeg);

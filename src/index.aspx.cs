@@ -34,17 +34,15 @@ public partial class index : MemberPage, System.Web.SessionState.IRequiresSessio
     protected string send_ok = "";
     protected string isfirstvisit = "";
     /// <summary>
-    /// These fields are static, so they are shared by every request and every user of the
-    /// application. A concurrent login can overwrite another user's userid before BindDropDownList
-    /// reads it.
+    /// Kept per request, so a concurrent login cannot overwrite another user's userid before
+    /// BindDropDownList reads it.
     /// </summary>
-    protected static string username = "";
-    protected static string userid = "";
+    protected string username = "";
+    protected string userid = "";
     /// <summary>
-    /// The follower cursor is static and is never reset to -1, so a second login starts paging
-    /// where the previous one stopped.
+    /// The follower cursor starts at -1 on each request, so every login pages from the first page.
     /// </summary>
-    protected static string cursor = "-1";
+    protected string cursor = "-1";
 
     protected ImageButton sinaButton;
     protected DropDownList dr_list1;
@@ -146,8 +144,12 @@ public partial class index : MemberPage, System.Web.SessionState.IRequiresSessio
         }
         catch
         {
-            // Any failure, including API errors during the OAuth exchange, sends the visitor back
-            // to a clean index page.
+            // A failure during the OAuth exchange sends the visitor back to a clean index page;
+            // a failure there is shown, not retried.
+            if (Request["oauth_verifier"] == null)
+            {
+                throw;
+            }
             Response.Redirect("index.aspx");
         }
     }
@@ -516,8 +518,8 @@ public partial class index : MemberPage, System.Web.SessionState.IRequiresSessio
     /// <returns></returns>
     protected string CutTitle(object obj)
     {
-        // obj.ToString() runs before the null check, so a null obj throws.
-        string sResult = obj.ToString();
+        // A null obj gives an empty string.
+        string sResult = Convert.ToString(obj);
         if (obj != null)
         {
             sResult = StringUtil.CutTitle(sResult, 30) + "。。。";
@@ -555,7 +557,7 @@ public partial class index : MemberPage, System.Web.SessionState.IRequiresSessio
                 }
                 catch
                 {
-
+                    Jscript.ShowAlert(this.Page, "找不到微博");
                 }
                 break;
             case "Send":
