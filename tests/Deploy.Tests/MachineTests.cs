@@ -1,4 +1,6 @@
 using System.Net;
+using System.Net.Security;
+using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 
@@ -98,9 +100,37 @@ public class MachineTests
             }
         });
 
+        // An HTTPS server whose certificate the machine doesn't trust is refused.
+        using var key = RSA.Create(2048);
+        using var serverCert = new CertificateRequest("CN=127.0.0.1", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
+            .CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1));
+        var tls = new TcpListener(IPAddress.Loopback, 0);
+        tls.Start();
+        _ = Task.Run(async () =>
+        {
+            while (true)
+            {
+                using var client = await tls.AcceptTcpClientAsync();
+                using var ssl = new SslStream(client.GetStream());
+                try
+                {
+                    await ssl.AuthenticateAsServerAsync(serverCert);
+                    await ssl.ReadAsync(new byte[4096]);
+                    await ssl.WriteAsync(System.Text.Encoding.ASCII.GetBytes($"HTTP/1.1 200 OK\r\nContent-Length: {root.Length}\r\nConnection: close\r\n\r\n{root}"));
+                }
+                catch (Exception)
+                {
+                }
+            }
+        });
+
         var dir = "/usr/local/share/ca-certificates/motile/";
         try
         {
+            Run("--target=InitCerts", $"--server=https://127.0.0.1:{((IPEndPoint)tls.LocalEndpoint).Port}/");
+            tls.Stop();
+            Assert.False(File.Exists($"{dir}Root_{id}.crt"));
+
             Run("--target=InitCerts", $"--server=http://127.0.0.1:{port}/", $"--vault=http://127.0.0.1:{port}/vault/");
 
             Assert.True(File.Exists($"{dir}Root_{id}.crt"));
