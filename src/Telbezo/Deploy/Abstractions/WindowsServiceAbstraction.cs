@@ -216,14 +216,14 @@ public partial class WindowsServiceAbstraction : ISystemServiceAbstraction
         if (output.StartsWith("Get-NetTCPConnection"))
             return [];
 
+        // regex to match ipv4
+        var ipv4Pattern = new Regex(@"^(?:[0-9]{1,3}\.){3}[0-9]{1,3}$");
+
         if (output.Contains('['))
         {
             var lines = JsonSerializerExtensions.DeserializeAnonymousType(output, new[] { new { LocalAddress = "", LocalPort = 0 } }, null);
             if (lines == null)
                 return [];
-
-            // regex to match ipv4
-            var ipv4Pattern = new Regex(@"^(?:[0-9]{1,3}\.){3}[0-9]{1,3}$");
 
             var l = lines.Where((x) => !string.IsNullOrEmpty(x.LocalAddress) && (x.LocalAddress == "::" || ipv4Pattern.IsMatch(x.LocalAddress)))
                 .OrderBy((x) => x.LocalPort)
@@ -236,7 +236,7 @@ public partial class WindowsServiceAbstraction : ISystemServiceAbstraction
             // ConvertTo-Json emits a bare object for a single connection; it gets the same address
             // filter and :: mapping as a list.
             var l = JsonSerializerExtensions.DeserializeAnonymousType(output, new { LocalAddress = "", LocalPort = 0 }, null);
-            if (l == null || string.IsNullOrEmpty(l.LocalAddress) || (l.LocalAddress != "::" && !Regex.IsMatch(l.LocalAddress, @"^(?:[0-9]{1,3}\.){3}[0-9]{1,3}$")))
+            if (l == null || string.IsNullOrEmpty(l.LocalAddress) || (l.LocalAddress != "::" && !ipv4Pattern.IsMatch(l.LocalAddress)))
                 return [];
 
             return [$"{(l.LocalAddress == "::" ? "0.0.0.0" : l.LocalAddress)}:{l.LocalPort}"];
