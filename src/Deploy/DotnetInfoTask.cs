@@ -14,13 +14,13 @@ public class DotnetInfoTask : AsyncFrostingTask
         var result = await DotnetInfo.GetDotnetInfoResponse(new CakeLoggerWrapper(context));
 
         // Only the first case of the result carries runtimes; any other outcome prints nothing.
-        if (result.IsT0 == true)
+        if (result.IsT0)
         {
             foreach (var runtime in result.AsT0.Runtimes)
             {
                 // Runtime keys use underscores where the version has dots, so they are swapped
                 // back for display.
-                context.Information(runtime.Key.ToString().Replace("_", ".") ?? "");
+                context.Information(runtime.Key.ToString().Replace("_", "."));
                 
                 foreach (SemVersion item in runtime.Value)
                 {

@@ -54,14 +54,14 @@ public class DotnetInstallTask : AsyncFrostingTask
             SkipWaitForExit = true,
             AsSudo = true,
         };
-        var csst = new ExecuteStrategy(logger);
-        var res = await csst.RunProcess(processConfig);
+        var executeStrategy = new ExecuteStrategy(logger);
+        var updateResult = await executeStrategy.RunProcess(processConfig);
 
         // Any text on stderr, or no stdout at all, counts as failure, so the install step never
         // runs after a failed update.
-        if (res.isStarted == false || string.IsNullOrEmpty(res.error) == false || string.IsNullOrEmpty(res.output))
+        if (updateResult.isStarted == false || string.IsNullOrEmpty(updateResult.error) == false || string.IsNullOrEmpty(updateResult.output))
         {
-            context.Error("Fehler update: " + res.error + res.output);
+            context.Error("Fehler update: " + updateResult.error + updateResult.output);
             return;
         }
 
@@ -72,7 +72,7 @@ public class DotnetInstallTask : AsyncFrostingTask
             SkipWaitForExit = true,
             AsSudo = true,
         };
-        var result = await csst.RunProcess(processConfig);
+        var result = await executeStrategy.RunProcess(processConfig);
 
         if (result.isStarted == false || string.IsNullOrEmpty(result.error) == false || string.IsNullOrEmpty(result.output))
         {

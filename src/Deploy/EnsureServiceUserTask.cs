@@ -71,7 +71,7 @@ public class EnsureServiceUserTask : AsyncFrostingTask<DeployContext>
     /// </summary>
     private static async Task<string> CreateUserIfNotExists(ICakeContext context, string userName, string password)
     {
-        var existUser = (await context.GetWindowsUsernames()).Where(x => x.Item1 == userName).Any();
+        var existUser = (await context.GetWindowsUsernames()).Where(x => x.username == userName).Any();
         if (!existUser)
         {
             context.Information("creating user '{0}'", userName);
@@ -93,10 +93,10 @@ public class EnsureServiceUserTask : AsyncFrostingTask<DeployContext>
             // Starts as false, and the handler is never attached to a run process here, so
             // Set-LocalUser always executes.
             var passwordNeverExpires = false;
-            var powershellCommand0 = new RunProcessConfig(
+            var passwordExpiresQuery = new RunProcessConfig(
                "powershell.exe",
                "Get-LocalUser", "-Name '" + userName.Replace("'", "''") + "'", "| select -ExpandProperty PasswordExpires");
-            powershellCommand0.OutputHandler = s => { passwordNeverExpires = string.IsNullOrWhiteSpace(s); };
+            passwordExpiresQuery.OutputHandler = s => { passwordNeverExpires = string.IsNullOrWhiteSpace(s); };
 
             if (!passwordNeverExpires)
             {
@@ -145,7 +145,7 @@ public class EnsureServiceUserTask : AsyncFrostingTask<DeployContext>
         {
             // First() throws when the account is not among the Windows users; SetOwner uses
             // FirstOrDefault instead.
-            var machineName = (await context.GetWindowsUsernames()).Where(x => x.Item1 == userName).First().Item2;
+            var machineName = (await context.GetWindowsUsernames()).Where(x => x.username == userName).First().domain;
             DirectorySecurity directorySecurity;
             try
             {
@@ -187,8 +187,8 @@ public class EnsureServiceUserTask : AsyncFrostingTask<DeployContext>
         if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
         {
             // Machine (domain) part of the account, needed to compare owners and to log on.
-            var machine = (await context.GetWindowsUsernames()).Where(x => x.Item1 == userName).FirstOrDefault().Item2;
-            var wronlyOwned = true;
+            var machine = (await context.GetWindowsUsernames()).Where(x => x.username == userName).FirstOrDefault().domain;
+            var wronglyOwned = true;
             var directoryExists = Directory.Exists(path);
 
             if (directoryExists)
@@ -198,17 +198,17 @@ public class EnsureServiceUserTask : AsyncFrostingTask<DeployContext>
                 {
                     // The owner is compared as an account name; when it differs, the folder is
                     // recreated.
-                    wronlyOwned = directoryInfo.GetAccessControl().GetOwner(typeof(NTAccount)) != (IdentityReference)new NTAccount(machine, userName);
+                    wronglyOwned = directoryInfo.GetAccessControl().GetOwner(typeof(NTAccount)) != (IdentityReference)new NTAccount(machine, userName);
                 }
                 catch (UnauthorizedAccessException)
                 {
                     context.Information("Not allowed to check owner of '{0}'", path);
                     // When the owner cannot be read, the folder is kept rather than deleted.
-                    wronlyOwned = false;
+                    wronglyOwned = false;
                 }
             }
 
-            if (wronlyOwned)
+            if (wronglyOwned)
             {
                 if (directoryExists)
                 {

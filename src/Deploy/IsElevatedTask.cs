@@ -16,6 +16,6 @@ public class IsElevatedTask : AsyncFrostingTask
 
         var elevated = await service.IsElevated();
 
-        context.Information("IsElevated" + ": " + (elevated ? "true" : "false"));
+        context.Information("IsElevated: " + (elevated ? "true" : "false"));
     }
 }

@@ -1,6 +1,4 @@
-using System.Data;
 using System.Diagnostics.CodeAnalysis;
-using System.Management;
 using Telbezo.Deploy;
 using Telbezo.Deploy.Helper;
 
@@ -23,7 +21,7 @@ public class ListTask : AsyncFrostingTask<DeployContext>
         var productResults = await CollectProductInfoEntries(context);
 
         context.Information("========================================");
-        context.Information(DeployConstants.ListResultStartOld);
+        context.Information(DeployConstants.ListResultStart);
         // Newest release folders first, then by name.
         foreach (var item in productResults.OrderByDescending(x => x.PathCreated).ThenBy(x => x.Name))
         {
@@ -38,8 +36,8 @@ public class ListTask : AsyncFrostingTask<DeployContext>
     {
         public string GetServiceName()
         {
-            var (name, target, version, sub, extra, canary) = new DirectoryInfo(Path).ParseDirectory();
-            return RegexHelpers.GetName(name, target, version, sub, extra, canary, "");
+            var (name, branch, version, client, detail, canary) = new DirectoryInfo(Path).ParseDirectory();
+            return RegexHelpers.GetName(name, branch, version, client, detail, canary, "");
         }
     }
 
@@ -97,7 +95,7 @@ public class ListTask : AsyncFrostingTask<DeployContext>
             if (Path.Exists(deployFile))
             {
                 var releaseDir = new FileInfo(deployFile).Directory.Parent;
-                var (name, target, version, _, _, canary) = releaseDir.ParseDirectory();
+                var (name, branch, version, _, _, canary) = releaseDir.ParseDirectory();
 
                 if (!string.IsNullOrEmpty(name) && !string.IsNullOrEmpty(version))
                 {
@@ -115,7 +113,7 @@ public class ListTask : AsyncFrostingTask<DeployContext>
 
                         // Version is left out of the name, so different releases of one product
                         // share a name; endpoints are only listed while running.
-                        result.Add(new(Name: RegexHelpers.GetName(name, target, "", "", "", canary, ""), version, state, path, string.IsNullOrEmpty(path) ? null : new DirectoryInfo(path).CreationTime, state == ServiceState.Running ? endpoints : [], cpu, memory));
+                        result.Add(new(Name: RegexHelpers.GetName(name, branch, "", "", "", canary, ""), version, state, path, string.IsNullOrEmpty(path) ? null : new DirectoryInfo(path).CreationTime, state == ServiceState.Running ? endpoints : [], cpu, memory));
                     }
                 }
             }
@@ -141,14 +139,14 @@ public class ListTask : AsyncFrostingTask<DeployContext>
         foreach (var okFile in okFiles)
         {
             // The folder holding the file is parsed, as FillDeploy parses the release folder.
-            var (name, target, version, _, _, canary) = new FileInfo(okFile).Directory.ParseDirectory();
+            var (name, branch, version, _, _, canary) = new FileInfo(okFile).Directory.ParseDirectory();
             if (!string.IsNullOrEmpty(name) && !string.IsNullOrEmpty(version))
             {
                 context.Debug("found product {0} in {1}", name, okFile);
                 var path = new FileInfo(okFile).Directory?.FullName ?? string.Empty;
                 // Entries from "ok" files are always reported as stopped with no endpoints and
                 // zero usage.
-                result.Add(new(Name: RegexHelpers.GetName(name, target, "", "", "", canary, ""), version, ServiceState.Stopped, path, string.IsNullOrEmpty(path) ? null : new DirectoryInfo(path).CreationTime, [], 0d, 0d));
+                result.Add(new(Name: RegexHelpers.GetName(name, branch, "", "", "", canary, ""), version, ServiceState.Stopped, path, string.IsNullOrEmpty(path) ? null : new DirectoryInfo(path).CreationTime, [], 0d, 0d));
             }
         }
     }

@@ -11,8 +11,8 @@ public class LodctrTask : AsyncFrostingTask
     public override async Task RunAsync(ICakeContext context)
     {
         // The "/r" switch rebuilds the performance counter settings, which needs elevation.
-        var proc = new RunProcessConfig("lodctr ", ["/r"]).WithSudo();
+        var config = new RunProcessConfig("lodctr ", ["/r"]).WithSudo();
 
-        await context.RunProcess(proc);
+        await context.RunProcess(config);
     }
 }

@@ -1,8 +1,5 @@
 using System.Diagnostics.CodeAnalysis;
-using System.Security;
-using System.Security.Cryptography;
 using Telbezo.Deploy;
-using Telbezo.Deploy.Helper;
 
 namespace Deploy;
 
@@ -30,7 +27,7 @@ public class OpenTcpPortTask : FrostingTask
         {
             // Keeps only positive integers, sorted: "443, x,80,0" gives "80,443" (" x" and 0 are
             // dropped).
-            tcpPorts = string.Join(',', tcpPorts.Split(",").Select(x => int.TryParse(x, out int _result) ? _result : 0).Where(x => x > 0).OrderBy(x => x).Select(x => $"{x}"));
+            tcpPorts = string.Join(',', tcpPorts.Split(",").Select(x => int.TryParse(x, out int port) ? port : 0).Where(x => x > 0).OrderBy(x => x).Select(x => $"{x}"));
         }
 
         context.Information("SetFirewall {0}:{1}", ruleName, tcpPorts);

@@ -86,13 +86,13 @@ public class StatusTask : AsyncFrostingTask<DeployContext>
 
         context.Verbose("looking for service '{0}' ({1}).", componentName, version);
 
-        var versionServiceNamesX = (await context.GetAllServicesCached(configName))
-            .Where(x => artifactName.Equals(x.Item2, StringComparison.OrdinalIgnoreCase))
+        var matchingService = (await context.GetAllServicesCached(configName))
+            .Where(x => artifactName.Equals(x.artefact, StringComparison.OrdinalIgnoreCase))
             .OrderBy(x => x.state == ServiceState.Running ? 0 : 1)
             .FirstOrDefault();
 
-        string serviceName = versionServiceNamesX.name;
-        var state = versionServiceNamesX.state;
+        string serviceName = matchingService.name;
+        var state = matchingService.state;
 
         string[] ports = [];
         string processName = string.Empty;
@@ -110,7 +110,6 @@ public class StatusTask : AsyncFrostingTask<DeployContext>
                 context.Debug("With PerformanceCounter");
                 var systemServiceAbstraction = context.GetServiceAbstraction();
 
-                var category = new PerformanceCounterCategory("Process");
                 using var serviceProcess = Process.GetProcessById(await systemServiceAbstraction.GetProcessId(serviceName));
                 processName = serviceProcess.ProcessName;
 
@@ -178,7 +177,7 @@ public class StopOtherTask : AsyncFrostingTask<DeployContext>
 
         foreach (string serviceName in serviceNames)
         {
-            (string properties, _, var currentVersion, _, _, string currentCanary, _) = RegexHelpers.ParseArtifactName(serviceName);
+            (_, _, var currentVersion, _, _, string currentCanary, _) = RegexHelpers.ParseArtifactName(serviceName);
 
             if (currentCanary != canaryLevel)
                 continue;
@@ -304,9 +303,9 @@ public class Restart2Task : AsyncFrostingTask<DeployContext>
         if (state == ServiceState.Running)
         {
             context.Information("Service is running, invoke restart");
-            var sa = context.GetServiceAbstraction();
+            var serviceAbstraction = context.GetServiceAbstraction();
 
-            await sa.RestartService(trueServiceName);
+            await serviceAbstraction.RestartService(trueServiceName);
         }
         else
         {

@@ -1,5 +1,4 @@
 using System.Diagnostics.CodeAnalysis;
-using System.Text.Json;
 using Telbezo.Deploy;
 using Telbezo.Deploy.Helper;
 

@@ -12,7 +12,7 @@ public static class DeployConstants
     /// <summary>
     /// Marker lines around List's output, for other tools to parse.
     /// </summary>
-    public const string ListResultStartOld = "--- List result start ---";
+    public const string ListResultStart = "--- List result start ---";
     public const string ListResultEnd = "--- List result end ---";
 
     public const string WorkerName = "Telbezo.Deploy.Worker";

@@ -52,9 +52,9 @@ namespace Telbezo.Deploy
                 {
                     // On Windows the whole pid-to-ports table is loaded once and reused for every
                     // service; it is loaded only while the table is still empty.
-                    if (serviceAbstraction is WindowsServiceAbstraction andAbs && servicePidPortCache.Count == 0)
+                    if (serviceAbstraction is WindowsServiceAbstraction windowsAbstraction && servicePidPortCache.Count == 0)
                     {
-                        await andAbs.GetPidPortsDict(servicePidPortCache).ConfigureAwait(false);
+                        await windowsAbstraction.GetPidPortsDict(servicePidPortCache).ConfigureAwait(false);
                     }
 
                     // A pid missing from the table falls back to a per-pid lookup.
@@ -64,9 +64,9 @@ namespace Telbezo.Deploy
                         return ports;
                     }
 
-                    var ports1 = await serviceAbstraction.GetPorts(pid).ConfigureAwait(false);
+                    var processPorts = await serviceAbstraction.GetPorts(pid).ConfigureAwait(false);
 
-                    servicePortsCache.TryAdd(serviceName, ports1);
+                    servicePortsCache.TryAdd(serviceName, processPorts);
                 }
             }
 
@@ -77,7 +77,7 @@ namespace Telbezo.Deploy
         /// Clears all three caches together, so ports are never served for a service list that has
         /// been dropped.
         /// </summary>
-        public static void ClearServicesCache(this ICakeContext o)
+        public static void ClearServicesCache(this ICakeContext context)
         {
             getAllServicesCache.Clear();
             servicePortsCache.Clear();
@@ -86,9 +86,9 @@ namespace Telbezo.Deploy
 
         public static (string username, string password) GetUsernameAndPassword(this ICakeContext context)
         {
-            var user = context.Arguments.GetArgument("username");
-            var pasw = context.Arguments.GetArgument("password");
-            return (user, pasw);
+            var username = context.Arguments.GetArgument("username");
+            var password = context.Arguments.GetArgument("password");
+            return (username, password);
         }
 
         /// <summary>
@@ -105,9 +105,9 @@ namespace Telbezo.Deploy
             {
                 return new DirectoryPath(optionPath);
             }
-            var d1 = new DirectoryPath(AppContext.BaseDirectory);
-            var di = new DirectoryInfo(d1.Combine("..").FullPath);
-            return new DirectoryPath(di.FullName);
+            var toolDir = new DirectoryPath(AppContext.BaseDirectory);
+            var parentDir = new DirectoryInfo(toolDir.Combine("..").FullPath);
+            return new DirectoryPath(parentDir.FullName);
         }
         /// <summary>
         /// Get base directory for product-specific client of this Telbezo installation, e.g. /telbezo/agenten01
@@ -127,8 +127,7 @@ namespace Telbezo.Deploy
             // directory.
             if (di.Parent==null)
             {
-                var f1 = new DirectoryInfo(context.GetServiceBaseDir().Combine("..").FullPath);
-                di = f1;
+                di = new DirectoryInfo(context.GetServiceBaseDir().Combine("..").FullPath);
             } 
             
             // Returns null when the directory is a file-system root, so callers must handle null.
@@ -143,9 +142,7 @@ namespace Telbezo.Deploy
 
         public static FilePath GetTdServiceFileFullPath(this ICakeContext context, string file)
         {
-            var d1 = context.GetServiceBaseDir();
-            var f2 = d1.CombineWithFilePath((FilePath)file);
-            return (FilePath)f2.FullPath;
+            return context.GetServiceBaseDir().CombineWithFilePath(file).FullPath;
         }
 
 
@@ -168,11 +165,11 @@ namespace Telbezo.Deploy
             {
                 // This method parses the artifact field, while GetTdServices parses the service
                 // name.
-                var (aName, aVersion, aBuild, aBranch, aDetail, aCanary, aType) = service.artefact.ParseArtifactName();
+                var (aName, aBranch, aVersion, aClient, aDetail, aCanary, aType) = service.artefact.ParseArtifactName();
 
                 if (aName == name)
                 {
-                    if (version == "*" || aBuild == version || aBuild == version)
+                    if (version == "*" || aVersion == version)
                     {
                         if (detail == "*" || aDetail == detail)
                         {
@@ -222,11 +219,11 @@ namespace Telbezo.Deploy
                 }
                 // Matching here uses the service name, not the artifact. Canary must match
                 // exactly, so an empty canary matches only services without one.
-                var (aName, aVersion, aBuild, aBranch, aDetail, aCanary, aType) = service.name.ParseArtifactName();
+                var (aName, aBranch, aVersion, aClient, aDetail, aCanary, aType) = service.name.ParseArtifactName();
 
                 if (string.IsNullOrEmpty(name) || name == "*" || aName == name)
                 {
-                    if (string.IsNullOrEmpty(version) || version == "*" || aBuild == version)
+                    if (string.IsNullOrEmpty(version) || version == "*" || aVersion == version)
                     {
                         if (canary == aCanary)
                         {
@@ -315,7 +312,7 @@ namespace Telbezo.Deploy
 
                 if (string.IsNullOrEmpty(userName))
                 {
-                    if (((CakeContextAdapter)context).Arguments.HasArgument("useVirtualAccount"))
+                    if (context.Arguments.HasArgument("useVirtualAccount"))
                     {
                         context.Verbose("use virtual account");
                         // An empty user name with useVirtualAccount set selects the service's
@@ -417,13 +414,13 @@ namespace Telbezo.Deploy
                 };
 
                 await context.RunProcess(config);
-                var usr = JsonSerializerExtensions.DeserializeAnonymousType(sb.ToString(), new[] { new { Name = "", Domain = "" } }, null);
-                if (usr == null)
+                var users = JsonSerializerExtensions.DeserializeAnonymousType(sb.ToString(), new[] { new { Name = "", Domain = "" } }, null);
+                if (users == null)
                 {
                     return [];
                 }
 
-                return usr.Select(user => (user.Name, user.Domain)).ToArray();
+                return users.Select(user => (user.Name, user.Domain)).ToArray();
             }
             return [];
         }
@@ -434,8 +431,8 @@ namespace Telbezo.Deploy
         /// </summary>
         public static async Task<bool> CreateWindowsUser(this ICakeContext context, string userName, string password)
         {
-            var config1 = new RunProcessConfig("net.exe", "user", userName, password, "/ADD");
-            await RunProcess(context, config1, password);
+            var config = new RunProcessConfig("net.exe", "user", userName, password, "/ADD");
+            await RunProcess(context, config, password);
 
             var users = (await context.GetWindowsUsernames()).Where(x => x.username == userName);
             return users.Any();
@@ -492,8 +489,7 @@ namespace Telbezo.Deploy
             var error = new StringBuilder();
             try
             {
-                var t = command.ListenAsync(cancellationTokenSource.Token);
-                await foreach (var cmdEvent in t)
+                await foreach (var cmdEvent in command.ListenAsync(cancellationTokenSource.Token))
                 {
                     switch (cmdEvent)
                     {
@@ -518,7 +514,7 @@ namespace Telbezo.Deploy
                 }
                 context.Verbose(string.Join(Environment.NewLine, result.Take(10)));
 
-                if (config.OutputHandler! != null!)
+                if (config.OutputHandler != null)
                 {
                     // Removes ANSI colour sequences and NUL characters before passing each line to
                     // the handler.
@@ -540,7 +536,7 @@ namespace Telbezo.Deploy
         /// Draws each character with a cryptographic random generator. The alphabet has 73
         /// characters and no capital I; the default length is 15.
         /// </summary>
-        public static string CreatePassword(this ICakeContext o, int length = 15)
+        public static string CreatePassword(this ICakeContext context, int length = 15)
         {
             var valid = "ABCDEFGHJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz0123456789!@#$%^&*?_-";
 

@@ -8,7 +8,7 @@ namespace Telbezo.Deploy.Abstractions;
 /// </summary>
 public interface ISystemServiceAbstraction
 {
-    Task<(string ServiceName, string Name, ServiceState ServiceState)[]> GetAllServices(string client);
+    Task<(string ServiceName, string Artefact, ServiceState ServiceState)[]> GetAllServices(string client);
     Task<int> GetProcessId(string servicename);
     Task<string[]> GetPorts(int processId);
     Task<bool> InstallService(InstallServiceSettings settings);

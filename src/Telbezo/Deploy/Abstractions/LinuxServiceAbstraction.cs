@@ -16,7 +16,7 @@ public class LinuxServiceAbstraction : ISystemServiceAbstraction
         _context = context;
     }
 
-    public async Task<(string ServiceName, string Name, ServiceState ServiceState)[]> GetAllServices(string client)
+    public async Task<(string ServiceName, string Artefact, ServiceState ServiceState)[]> GetAllServices(string client)
     {
         var allServices = await this.GetAllServices_Linux(client);
         var stopped = await this.GetAllServices_LinuxStopped(client);
@@ -37,10 +37,10 @@ public class LinuxServiceAbstraction : ISystemServiceAbstraction
 
         var serviceFilename = "/etc/systemd/system/" + settings.ServiceName + ".service";
         // Only the worker flag is used; it decides whether the unit waits before starting.
-        var (isForWorker, _, _, _, _, _, _) =
+        var (name, _, _, _, _, _, _) =
             RegexHelpers.ParseArtifactName(settings.ServiceName);
         var unitFile = GetUnitFile(settings.ServiceName, settings.Executable,
-            new FileInfo(settings.Executable).Directory.FullName, DeployConstants.IsWorker(isForWorker));
+            new FileInfo(settings.Executable).Directory.FullName, DeployConstants.IsWorker(name));
         // The unit file is rewritten only when its content differs, so an unchanged service keeps
         // its file untouched.
         if (File.Exists(serviceFilename))
@@ -53,7 +53,7 @@ public class LinuxServiceAbstraction : ISystemServiceAbstraction
                 File.WriteAllText(serviceFilename, unitFile);
             }
         }
-        else if (!File.Exists(serviceFilename))
+        else
         {
             _context.Verbose("creating " + serviceFilename);
             File.WriteAllText(serviceFilename, unitFile);
@@ -93,7 +93,7 @@ WantedBy=multi-user.target";
     {
         var result = new List<(string, string, ServiceState)>();
 
-        RunProcessConfig c = new RunProcessConfig("systemctl",
+        RunProcessConfig config = new RunProcessConfig("systemctl",
                 "list-units", "-t service", "--full", "--no-pager", "--no-legend", $"*-{client}*.service")
             {
                 AsSudo = true,
@@ -111,16 +111,16 @@ WantedBy=multi-user.target";
                         o = o.Substring(1);
                     }
 
-                    var l = o.Trim().Split(" ", StringSplitOptions.RemoveEmptyEntries);
-                    var name = l[0].Replace(".service", ""); // Alarm-client-3-pre
+                    var columns = o.Trim().Split(" ", StringSplitOptions.RemoveEmptyEntries);
+                    var name = columns[0].Replace(".service", ""); // Alarm-client-3-pre
                     // The glob can match other clients whose name contains this one, so the parsed
                     // client part must equal it exactly.
-                    var (_, _, _, ll, _, _, _) = RegexHelpers.ParseArtifactName(name);
-                    if (ll == client)
+                    var (_, _, _, serviceClient, _, _, _) = RegexHelpers.ParseArtifactName(name);
+                    if (serviceClient == client)
                     {
                         // The fourth column of list-units is the SUB state, such as running or
                         // exited.
-                        var state = ServiceStateParser.Parse(l[3]);
+                        var state = ServiceStateParser.Parse(columns[3]);
                         result.Add((name, name, state));
                     }
 
@@ -128,14 +128,14 @@ WantedBy=multi-user.target";
                 }
             };
   
-        await _context.RunProcess(c);
+        await _context.RunProcess(config);
         return result.ToArray();
     }
 
     private async Task<string[]> GetAllServices_LinuxStopped(string client)
     {
         var result = new List<string>();
-        RunProcessConfig c = new RunProcessConfig("systemctl",
+        RunProcessConfig config = new RunProcessConfig("systemctl",
                 "list-unit-files", "-t service", "--full", "--no-pager", "--no-legend", $"*-{client}*.service")
             {
                 AsSudo = true,
@@ -151,12 +151,12 @@ WantedBy=multi-user.target";
                         o = o.Substring(1);
                     }
 
-                    var l = o.Trim().Split(" ", StringSplitOptions.RemoveEmptyEntries);
-                    var name = l[0].Replace(".service", ""); // Alarm-client-3-pre
+                    var columns = o.Trim().Split(" ", StringSplitOptions.RemoveEmptyEntries);
+                    var name = columns[0].Replace(".service", ""); // Alarm-client-3-pre
                     // Same exact client check as for loaded units, since the glob pattern also
                     // matches longer client names.
-                    var (_, _, _, ll, _, _, _) = RegexHelpers.ParseArtifactName(name);
-                    if (ll == client)
+                    var (_, _, _, serviceClient, _, _, _) = RegexHelpers.ParseArtifactName(name);
+                    if (serviceClient == client)
                     {
                         result.Add(name);
                     }
@@ -165,7 +165,7 @@ WantedBy=multi-user.target";
                 }
             };
    
-        await _context.RunProcess(c);
+        await _context.RunProcess(config);
         return result.ToArray();
     }
 
@@ -230,18 +230,18 @@ WantedBy=multi-user.target";
     public async Task<int> GetProcessId(string servicename)
     {
         var result = 0;
-        RunProcessConfig c = new RunProcessConfig("systemctl", "show", "--property MainPID", "--value", servicename)
+        RunProcessConfig config = new RunProcessConfig("systemctl", "show", "--property MainPID", "--value", servicename)
         {
             OutputHandler = o =>
             {
-                if (int.TryParse(o, out int e))
+                if (int.TryParse(o, out int pid))
                 {
-                    result = e;
+                    result = pid;
                 }
             }
         };
         
-        await _context.RunProcess(c);
+        await _context.RunProcess(config);
         return result;
     }
 
@@ -251,7 +251,7 @@ WantedBy=multi-user.target";
         // ending in "(LISTEN)".
         var pattern = new Regex(@"TCP\s+(?<port>(.*)?:\d+)\s+\(LISTEN\)");
         var result = new List<string>();
-        RunProcessConfig c = new RunProcessConfig("lsof", $"-p {processId}", "-P")
+        RunProcessConfig config = new RunProcessConfig("lsof", $"-p {processId}", "-P")
         {
             AsSudo = true,
             OutputHandler = o =>
@@ -267,7 +267,7 @@ WantedBy=multi-user.target";
             }
         };
        
-        await _context.RunProcess(c);
+        await _context.RunProcess(config);
 
         var portPattern = new Regex(@":\d+$");
 
@@ -286,19 +286,19 @@ WantedBy=multi-user.target";
         // instances.
         if (!_isElevated.HasValue)
         {
-            var x = false;
-            var s = new RunProcessConfig("id", "-u")
+            var isRoot = false;
+            var config = new RunProcessConfig("id", "-u")
             {
                 OutputHandler = o =>
                 {
                     // id -u prints 0 for root; any matching output line counts.
-                    x = x || o == "0"; // root
+                    isRoot = isRoot || o == "0"; // root
                 }
             };
           
-            await _context.RunProcess(s);
-            _isElevated = x;
-            return x;
+            await _context.RunProcess(config);
+            _isElevated = isRoot;
+            return isRoot;
         }
 
         return _isElevated.Value;

@@ -21,12 +21,12 @@ public partial class WindowsServiceAbstraction : ISystemServiceAbstraction
         _context = context;
     }
 
-    public Task<(string ServiceName, string Name, ServiceState ServiceState)[]> GetAllServices(string client)
+    public Task<(string ServiceName, string Artefact, ServiceState ServiceState)[]> GetAllServices(string client)
     {
-        var result = new List<(string ServiceName, string Name, ServiceState ServiceState)>();
+        var result = new List<(string ServiceName, string Artefact, ServiceState ServiceState)>();
 
-        using var mos = new ManagementObjectSearcher("SELECT * FROM Win32_Service");
-        using var services = mos.Get();
+        using var searcher = new ManagementObjectSearcher("SELECT * FROM Win32_Service");
+        using var services = searcher.Get();
 
         foreach (ManagementObject mo in services.Cast<ManagementObject>())
         {
@@ -106,14 +106,14 @@ public partial class WindowsServiceAbstraction : ISystemServiceAbstraction
 
     public Task<int> GetProcessId(string serviceName)
     {
-        int processid = 0;
-        var q = new ManagementObject("Win32_service.Name='" + serviceName + "'");
+        int processId = 0;
+        var service = new ManagementObject("Win32_service.Name='" + serviceName + "'");
 
         try
         {
             // WMI returns ProcessId as uint; unboxing straight to int would throw, hence the
             // double cast. A stopped service reports 0.
-            processid = (int)((uint)q.GetPropertyValue("ProcessId"));
+            processId = (int)((uint)service.GetPropertyValue("ProcessId"));
         }
         catch
         {
@@ -122,7 +122,7 @@ public partial class WindowsServiceAbstraction : ISystemServiceAbstraction
             return Task.FromResult(0);
         }
 
-        return Task.FromResult(processid);
+        return Task.FromResult(processId);
     }
 
     /// <summary>
@@ -170,12 +170,12 @@ public partial class WindowsServiceAbstraction : ISystemServiceAbstraction
                 if (dict.ContainsKey(line.PID))
                     continue;
 
-                var l = lines.Where((x) => x.PID == line.PID)
+                var ports = lines.Where((x) => x.PID == line.PID)
                     .Where((x) => !string.IsNullOrEmpty(x.LocalAddress) && (x.LocalAddress == "::" || ipv4Pattern.IsMatch(x.LocalAddress)))
                     .OrderBy((x) => x.LocalPort)
                     .Select((x) => (x.LocalAddress == "::" ? "0.0.0.0" : x.LocalAddress) + ":" + x.LocalPort).ToArray();
 
-                dict.Add(line.PID, l);
+                dict.Add(line.PID, ports);
             }
         }
     }
@@ -186,12 +186,12 @@ public partial class WindowsServiceAbstraction : ISystemServiceAbstraction
         if (processId == 0)
             return [];
         
-        var pr = Process.GetProcessById(processId);
+        var process = Process.GetProcessById(processId);
         // Under nssm the ports belong to the wrapped child, so the first child that is not conhost
         // is followed instead.
-        if ("nssm".Equals(pr.ProcessName, StringComparison.OrdinalIgnoreCase))
+        if ("nssm".Equals(process.ProcessName, StringComparison.OrdinalIgnoreCase))
         {
-            var childProcess = pr.GetChildProcesses().Where((x) => !x.ProcessName.Equals("conhost", StringComparison.OrdinalIgnoreCase)).FirstOrDefault();
+            var childProcess = process.GetChildProcesses().Where((x) => !x.ProcessName.Equals("conhost", StringComparison.OrdinalIgnoreCase)).FirstOrDefault();
             if (childProcess != null)
             {
                 return await GetPorts(childProcess.Id);
@@ -225,21 +225,21 @@ public partial class WindowsServiceAbstraction : ISystemServiceAbstraction
             if (lines == null)
                 return [];
 
-            var l = lines.Where((x) => !string.IsNullOrEmpty(x.LocalAddress) && (x.LocalAddress == "::" || ipv4Pattern.IsMatch(x.LocalAddress)))
+            var ports = lines.Where((x) => !string.IsNullOrEmpty(x.LocalAddress) && (x.LocalAddress == "::" || ipv4Pattern.IsMatch(x.LocalAddress)))
                 .OrderBy((x) => x.LocalPort)
                 .Select((x) => (x.LocalAddress == "::" ? "0.0.0.0" : x.LocalAddress) + ":" + x.LocalPort).ToArray();
 
-            return l;
+            return ports;
         }
         else
         {
             // ConvertTo-Json emits a bare object for a single connection; it gets the same address
             // filter and :: mapping as a list.
-            var l = JsonSerializerExtensions.DeserializeAnonymousType(output, new { LocalAddress = "", LocalPort = 0 }, null);
-            if (l == null || string.IsNullOrEmpty(l.LocalAddress) || (l.LocalAddress != "::" && !ipv4Pattern.IsMatch(l.LocalAddress)))
+            var connection = JsonSerializerExtensions.DeserializeAnonymousType(output, new { LocalAddress = "", LocalPort = 0 }, null);
+            if (connection == null || string.IsNullOrEmpty(connection.LocalAddress) || (connection.LocalAddress != "::" && !ipv4Pattern.IsMatch(connection.LocalAddress)))
                 return [];
 
-            return [$"{(l.LocalAddress == "::" ? "0.0.0.0" : l.LocalAddress)}:{l.LocalPort}"];
+            return [$"{(connection.LocalAddress == "::" ? "0.0.0.0" : connection.LocalAddress)}:{connection.LocalPort}"];
         }
     }
 
@@ -313,6 +313,6 @@ public partial class WindowsServiceAbstraction : ISystemServiceAbstraction
 
     public Task<string> GetHostsFilename()
     {
-        return Task.FromResult(System.Environment.GetEnvironmentVariable("windir") + @"\System32\drivers\etc\hosts");
+        return Task.FromResult(Environment.GetEnvironmentVariable("windir") + @"\System32\drivers\etc\hosts");
     }
 }
