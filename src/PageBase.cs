@@ -110,11 +110,11 @@ public class PageBase:Page
     {
         // Only the file name part of the client path is kept; the extension is always taken from
         // the uploaded name, even when myfileName replaces the name.
-        string UpLoadManager_SaveFileName = Path.GetFileName(postedFile.FileName);
-        string fileExt = Path.GetExtension(UpLoadManager_SaveFileName);
+        string saveFileName = Path.GetFileName(postedFile.FileName);
+        string fileExt = Path.GetExtension(saveFileName);
         if (myfileName != String.Empty)
         {
-            UpLoadManager_SaveFileName = myfileName;
+            saveFileName = myfileName;
         }
         if (isRandom == true)
         {
@@ -127,23 +127,23 @@ public class PageBase:Page
             string randFileName = nowTime.Year.ToString() + nowTime.Month.ToString() + nowTime.Day.ToString() +
             nowTime.Hour.ToString() + nowTime.Minute.ToString() + nowTime.Second.ToString() + nowTime.Millisecond.ToString()
             + Convert.ToString((random.Next(99) * 97 + 100));
-            UpLoadManager_SaveFileName = randFileName + fileExt;
+            saveFileName = randFileName + fileExt;
         }
         string mapPath = HttpContext.Current.Request.MapPath(filePath);//服务器的上传路径
 
-        DirectoryInfo dri = new DirectoryInfo(mapPath);
+        DirectoryInfo directory = new DirectoryInfo(mapPath);
 
-        if (!dri.Exists)
+        if (!directory.Exists)
         {
             //如果目录不存在则创建 
 
-            dri.Create();
+            directory.Create();
         }
         try
         {
             // filePath must end with a separator, because the name is appended with no separator
             // in between.
-            postedFile.SaveAs(mapPath + UpLoadManager_SaveFileName);
+            postedFile.SaveAs(mapPath + saveFileName);
             System.Threading.Thread.Sleep(300);
         }
         catch
@@ -151,7 +151,7 @@ public class PageBase:Page
             // The original exception is dropped, and callers only see this message.
             throw new ApplicationException("上传失败!");
         }
-        return filePath + UpLoadManager_SaveFileName;//返回路径
+        return filePath + saveFileName;//返回路径
     }
 
     #region 替换

@@ -24,19 +24,6 @@ public partial class siteadmin_Prize : AdminPageBase, System.Web.SessionState.IR
     protected Wuqi.Webdiyer.AspNetPager pager;
     protected HtmlForm theForm;
 
-    protected System.Web.Profile.DefaultProfile Profile
-    {
-        get { return (System.Web.Profile.DefaultProfile)this.Context.Profile; }
-    }
-
-    protected System.Web.HttpApplication ApplicationInstance
-    {
-        get
-        {
-            return this.Context.ApplicationInstance;
-        }
-    }
-
     protected void Page_Load(object sender, EventArgs e)
     {
         if (!IsPostBack)
@@ -105,9 +92,9 @@ public partial class siteadmin_Prize : AdminPageBase, System.Web.SessionState.IR
             for (int s = 0; s < str.Length; s++)
             {
                 int ID = Convert.ToInt32(str[s]);
-                SHARELOG sHARELOG = CSObject<SHARELOG>.ReadFirst("ID = " + ID);
-                sHARELOG.DELETED = 0;
-                sHARELOG.Save();
+                SHARELOG shareLog = CSObject<SHARELOG>.ReadFirst("ID = " + ID);
+                shareLog.DELETED = 0;
+                shareLog.Save();
             }
             Page.RegisterStartupScript("del", "<script>alert('设置成功');</script>");
         }
@@ -128,9 +115,9 @@ public partial class siteadmin_Prize : AdminPageBase, System.Web.SessionState.IR
             for (int s = 0; s < str.Length; s++)
             {
                 int ID = Convert.ToInt32(str[s]);
-                SHARELOG sHARELOG = CSObject<SHARELOG>.ReadFirst("ID = " + ID);
-                sHARELOG.DELETED = 1;
-                sHARELOG.Save();
+                SHARELOG shareLog = CSObject<SHARELOG>.ReadFirst("ID = " + ID);
+                shareLog.DELETED = 1;
+                shareLog.Save();
             }
             Page.RegisterStartupScript("del", "<script>alert('设置成功');</script>");
 
@@ -146,9 +133,9 @@ public partial class siteadmin_Prize : AdminPageBase, System.Web.SessionState.IR
     protected void OnBtnCommand(object source, CommandEventArgs e)
     {
         // A non-numeric argument throws here, before the null check.
-        int _MemberID = Convert.ToInt32(e.CommandArgument.ToString());
-        SHARELOG sHARELOG = CSObject<SHARELOG, string>.Read(_MemberID.ToString());
-        if (sHARELOG != null)
+        int id = Convert.ToInt32(e.CommandArgument.ToString());
+        SHARELOG shareLog = CSObject<SHARELOG, string>.Read(id.ToString());
+        if (shareLog != null)
         {
             string operation = e.CommandName;
             switch (operation)
@@ -156,15 +143,15 @@ public partial class siteadmin_Prize : AdminPageBase, System.Web.SessionState.IR
                 case "CK_Pass":
                     // CK_Pass toggles visibility; the label bound in OnListDataBound shows the
                     // state before the click.
-                    if (sHARELOG.DELETED == 1)
+                    if (shareLog.DELETED == 1)
                     {
-                        sHARELOG.DELETED = 0;
+                        shareLog.DELETED = 0;
                     }
                     else
                     {
-                        sHARELOG.DELETED = 1;
+                        shareLog.DELETED = 1;
                     }
-                    if (sHARELOG.Save())
+                    if (shareLog.Save())
                     {
                         Alert("设置成功！");
                         Init_MainPage();
@@ -186,12 +173,12 @@ public partial class siteadmin_Prize : AdminPageBase, System.Web.SessionState.IR
     {
         if (e.Item.ItemType == ListItemType.Item || e.Item.ItemType == ListItemType.AlternatingItem)
         {
-            SHARELOG sHARELOG = (SHARELOG)e.Item.DataItem;
-            LinkButton cKPass = (LinkButton)e.Item.FindControl("CK_Pass");
+            SHARELOG shareLog = (SHARELOG)e.Item.DataItem;
+            LinkButton ckPass = (LinkButton)e.Item.FindControl("CK_Pass");
             // DELETED 1 shows as hidden; any other value shows as displayed.
-            cKPass.Text = sHARELOG.DELETED == 1 ? "已屏蔽" : "已显示";
+            ckPass.Text = shareLog.DELETED == 1 ? "已屏蔽" : "已显示";
             Label sendType = (Label)e.Item.FindControl("txtType");
-            sendType.Text = sHARELOG.SEND_TYPE == "1" ? "默认秘籍" : "自己填写";
+            sendType.Text = shareLog.SEND_TYPE == "1" ? "默认秘籍" : "自己填写";
         }
     }
 

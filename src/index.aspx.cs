@@ -56,19 +56,6 @@ public partial class index : MemberPage, System.Web.SessionState.IRequiresSessio
     protected Repeater Repeater_UserList;
     protected HtmlForm form1;
 
-    protected System.Web.Profile.DefaultProfile Profile
-    {
-        get { return (System.Web.Profile.DefaultProfile)this.Context.Profile; }
-    }
-
-    protected System.Web.HttpApplication ApplicationInstance
-    {
-        get
-        {
-            return this.Context.ApplicationInstance;
-        }
-    }
-
     protected void Page_Load(object sender, EventArgs e)
     {
         try
@@ -103,7 +90,7 @@ public partial class index : MemberPage, System.Web.SessionState.IRequiresSessio
                     string rt = sinaApi.friendships_create(event_id);//互相关注微话题用户
                     
                     //用户信息插入数据库
-                    SHN_USER sHN_USER;
+                    SHN_USER shnUser;
 
                     User user = sinaApi.account_verify_credentials();
 
@@ -111,22 +98,22 @@ public partial class index : MemberPage, System.Web.SessionState.IRequiresSessio
                     userid = user.id.ToString();
                     // userid comes from the API as a number, so it is concatenated into the filter
                     // unquoted.
-                    sHN_USER = CSObject<SHN_USER>.ReadFirst("USERID = " + userid);
-                    if (sHN_USER == null)
+                    shnUser = CSObject<SHN_USER>.ReadFirst("USERID = " + userid);
+                    if (shnUser == null)
                     {
-                        sHN_USER = CSObject<SHN_USER>.New();
+                        shnUser = CSObject<SHN_USER>.New();
                     }
-                    sHN_USER.USERID = userid;
-                    sHN_USER.USERNAME = username;
-                    sHN_USER.IP = StringUtil.GetUserIP();
-                    sHN_USER.TOKEN = sinaApi.token;
-                    sHN_USER.TOKEN_SECRET = sinaApi.tokenSecret;
-                    sHN_USER.PHOTO = user.profile_image_url;
-                    sHN_USER.Save();
+                    shnUser.USERID = userid;
+                    shnUser.USERNAME = username;
+                    shnUser.IP = StringUtil.GetUserIP();
+                    shnUser.TOKEN = sinaApi.token;
+                    shnUser.TOKEN_SECRET = sinaApi.tokenSecret;
+                    shnUser.PHOTO = user.profile_image_url;
+                    shnUser.Save();
 
                     // Set before BindDropDownList and checkIsDeleted, because checkIsDeleted reads
                     // tokens from CurrentInfo.
-                    MemberPage.CurrentInfo = sHN_USER;
+                    MemberPage.CurrentInfo = shnUser;
 
                     BindDropDownList(sinaApi);//获得认证过的用户粉丝列表
                     checkIsDeleted();
@@ -402,23 +389,23 @@ public partial class index : MemberPage, System.Web.SessionState.IRequiresSessio
                 string sendcontent = StringUtil.ReplaceBadChar(this.dr_option.SelectedValue);
                 string Result = "";
 
-                string weibothstring = (System.Configuration.ConfigurationManager.AppSettings["app_url"].ToString()) + "/index.aspx";//微话题
+                string topicUrl = app_url + "/index.aspx";//微话题
                 string startString = " 挤车也是体力活，传授你个挤车秘籍：";//微话题前内容
-                string endString = " 你够强健吗？快来参加伊利营养舒化奶#挤车微挑战# " + weibothstring;//微话题后
+                string endString = " 你够强健吗？快来参加伊利营养舒化奶#挤车微挑战# " + topicUrl;//微话题后
 
                 //本地记录转发记录
-                SHARELOG sHARELOG = CSObject<SHARELOG>.New();
+                SHARELOG shareLog = CSObject<SHARELOG>.New();
                 if (dr_option == "1")
                 {
-                    sHARELOG.SEND_TYPE = "1";
+                    shareLog.SEND_TYPE = "1";
 
                 }
                 else
                 {
                     sendcontent = StringUtil.ReplaceBadChar(this.statusText.Text);
-                    sHARELOG.SEND_TYPE = "2";
+                    shareLog.SEND_TYPE = "2";
                     // MIJI_OPTION is set only for free-text posts.
-                    sHARELOG.MIJI_OPTION = "0";//秘籍选项
+                    shareLog.MIJI_OPTION = "0";//秘籍选项
                 }
 
                 //新浪微写博消息发布内容
@@ -428,17 +415,17 @@ public partial class index : MemberPage, System.Web.SessionState.IRequiresSessio
                 //发布失败返回NULL 内容重复 IP重复
                 if (Result != null)
                 {
-                    sHARELOG.STATUS_ID = Result;
-                    sHARELOG.USERID = MemberPage.CurrentInfo.USERID;
-                    sHARELOG.USERNAME = MemberPage.CurrentInfo.USERNAME;
-                    sHARELOG.TOKEN = MemberPage.CurrentInfo.TOKEN;
-                    sHARELOG.TOKEN_SECRET = MemberPage.CurrentInfo.TOKEN_SECRET;
-                    sHARELOG.PHOTO = MemberPage.CurrentInfo.PHOTO;
-                    sHARELOG.IP = StringUtil.GetUserIP();
+                    shareLog.STATUS_ID = Result;
+                    shareLog.USERID = MemberPage.CurrentInfo.USERID;
+                    shareLog.USERNAME = MemberPage.CurrentInfo.USERNAME;
+                    shareLog.TOKEN = MemberPage.CurrentInfo.TOKEN;
+                    shareLog.TOKEN_SECRET = MemberPage.CurrentInfo.TOKEN_SECRET;
+                    shareLog.PHOTO = MemberPage.CurrentInfo.PHOTO;
+                    shareLog.IP = StringUtil.GetUserIP();
 
-                    sHARELOG.FENS = fens;
-                    sHARELOG.SHARECONTENT = allString;
-                    sHARELOG.Save();
+                    shareLog.FENS = fens;
+                    shareLog.SHARECONTENT = allString;
+                    shareLog.Save();
 
 
                     send_ok = "ok";
@@ -464,7 +451,7 @@ public partial class index : MemberPage, System.Web.SessionState.IRequiresSessio
 
     }
 
-    protected void SaveComment(string status_id, string commnet_id, string content)
+    protected void SaveComment(string status_id, string comment_id, string content)
     {
         try
         {
@@ -473,17 +460,17 @@ public partial class index : MemberPage, System.Web.SessionState.IRequiresSessio
                 SinaApiService sinaApi = new SinaApiService();
 
 
-                COMMENTS cOMMENTS = CSObject<COMMENTS>.New();
-                cOMMENTS.STATUS_ID = status_id;
-                cOMMENTS.COMMENT_ID = commnet_id;
-                cOMMENTS.USERID = MemberPage.CurrentInfo.USERID;
-                cOMMENTS.USERNAME = MemberPage.CurrentInfo.USERNAME;
-                cOMMENTS.TOKEN = MemberPage.CurrentInfo.TOKEN;
-                cOMMENTS.TOKEN_SECRET = MemberPage.CurrentInfo.TOKEN_SECRET;
-                cOMMENTS.PHOTO = MemberPage.CurrentInfo.PHOTO;
-                cOMMENTS.IP = StringUtil.GetUserIP();
-                cOMMENTS.COMMENT = content;
-                cOMMENTS.Save();
+                COMMENTS comment = CSObject<COMMENTS>.New();
+                comment.STATUS_ID = status_id;
+                comment.COMMENT_ID = comment_id;
+                comment.USERID = MemberPage.CurrentInfo.USERID;
+                comment.USERNAME = MemberPage.CurrentInfo.USERNAME;
+                comment.TOKEN = MemberPage.CurrentInfo.TOKEN;
+                comment.TOKEN_SECRET = MemberPage.CurrentInfo.TOKEN_SECRET;
+                comment.PHOTO = MemberPage.CurrentInfo.PHOTO;
+                comment.IP = StringUtil.GetUserIP();
+                comment.COMMENT = content;
+                comment.Save();
 
                 Init_MainPage();
             }

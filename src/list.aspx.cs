@@ -26,11 +26,11 @@ public partial class siteadmin_Question_list : AdminPageBase, IRequiresSessionSt
     }
     protected void Init_MainPage()
     {
-        System.Text.StringBuilder BRB = new System.Text.StringBuilder();
-        BRB.Append(" 1 = 1");
+        System.Text.StringBuilder s = new System.Text.StringBuilder();
+        s.Append(" 1 = 1");
 
-        CSList<QUESTION> CSA0 = CSObject<Model.QUESTION, string>.List(BRB.ToString());
-        this.pager.RecordCount = CSA0.Count;
+        CSList<QUESTION> csQUESTION = CSObject<QUESTION, string>.List(s.ToString());
+        this.pager.RecordCount = csQUESTION.Count;
         if (this.pager.CurrentPageIndex > this.pager.PageCount)
         {
             this.pager.CurrentPageIndex = this.pager.PageCount;
@@ -39,8 +39,8 @@ public partial class siteadmin_Question_list : AdminPageBase, IRequiresSessionSt
         pager.CustomInfoText += " 总页数：<font color=\"blue\"><b>" + pager.PageCount.ToString() + "</b></font>";
         pager.CustomInfoText += " 当前页：<font color=\"red\"><b>" + pager.CurrentPageIndex.ToString() + "</b></font>";
 
-        this.Repeater_UserList.DataSource = CSA0.OrderedBy("POSTTIME-").Range((this.pager.CurrentPageIndex - 1) * pager.PageSize + 1, pager.PageSize);
-        this.current_count = CSA0.OrderedBy("POSTTIME-").Range((this.pager.CurrentPageIndex - 1) * pager.PageSize + 1, pager.PageSize).Count;
+        this.Repeater_UserList.DataSource = csQUESTION.OrderedBy("POSTTIME-").Range((this.pager.CurrentPageIndex - 1) * pager.PageSize + 1, pager.PageSize);
+        this.current_count = csQUESTION.OrderedBy("POSTTIME-").Range((this.pager.CurrentPageIndex - 1) * pager.PageSize + 1, pager.PageSize).Count;
         this.Repeater_UserList.DataBind();
     }
     protected void btnSearch_Click(object sender, EventArgs e)
