@@ -6,8 +6,8 @@ namespace Deploy;
 /// </summary>
 public enum ServiceState
 {
-    Unspecified = 0, // 0x00000000
-    Running = 1, // 0x00000001
-    Stopped = 2, // 0x00000002
-    Failed = 3, // 0x00000003
+    Unspecified = 0,
+    Running = 1,
+    Stopped = 2,
+    Failed = 3,
 }

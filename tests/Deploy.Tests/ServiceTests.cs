@@ -3,7 +3,7 @@ using System.Text.RegularExpressions;
 namespace Deploy.Tests;
 
 /// <summary>
-/// The service jobs on Linux against the systemctl stand-in; every test has a client of its own.
+/// The service tasks on Linux against the systemctl stand-in; every test has a client of its own.
 /// </summary>
 public class ServiceTests
 {

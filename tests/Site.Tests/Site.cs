@@ -91,9 +91,9 @@ public class Browser
     {
         var action = WebUtility.HtmlDecode(Regex.Match(Html, "<form[^>]*action=\"([^\"]*)\"").Groups[1].Value);
         var state = Regex.Matches(Html, "<input type=\"hidden\" name=\"(__\\w+)\" id=\"\\w+\" value=\"([^\"]*)\"")
-            .Select(m => (m.Groups[1].Value, WebUtility.HtmlDecode(m.Groups[2].Value)))
-            .Where(f => !fields.Any(given => given.name == f.Item1));
-        var content = new FormUrlEncodedContent(state.Concat(fields).Select(f => new KeyValuePair<string, string>(f.Item1, f.Item2)));
+            .Select(m => (name: m.Groups[1].Value, value: WebUtility.HtmlDecode(m.Groups[2].Value)))
+            .Where(f => !fields.Any(given => given.name == f.name));
+        var content = new FormUrlEncodedContent(state.Concat(fields).Select(f => new KeyValuePair<string, string>(f.name, f.value)));
         return Send(new HttpRequestMessage(HttpMethod.Post, new Uri(Url, action)) { Content = content });
     }
 
