@@ -160,9 +160,6 @@ public partial class WindowsServiceAbstraction : ISystemServiceAbstraction
             if (lines == null)
                 return;
 
-            // regex to match ipv4
-            var ipv4Pattern = new Regex(@"^(?:[0-9]{1,3}\.){3}[0-9]{1,3}$");
-
             foreach (var line in lines)
             {
                 // Every connection of a PID is gathered in one pass, so later rows of the same PID
@@ -171,9 +168,9 @@ public partial class WindowsServiceAbstraction : ISystemServiceAbstraction
                     continue;
 
                 var ports = lines.Where((x) => x.PID == line.PID)
-                    .Where((x) => !string.IsNullOrEmpty(x.LocalAddress) && (x.LocalAddress == "::" || ipv4Pattern.IsMatch(x.LocalAddress)))
+                    .Where((x) => IsListed(x.LocalAddress))
                     .OrderBy((x) => x.LocalPort)
-                    .Select((x) => (x.LocalAddress == "::" ? "0.0.0.0" : x.LocalAddress) + ":" + x.LocalPort).ToArray();
+                    .Select((x) => ToEndpoint(x.LocalAddress, x.LocalPort)).ToArray();
 
                 dict.Add(line.PID, ports);
             }
@@ -216,18 +213,15 @@ public partial class WindowsServiceAbstraction : ISystemServiceAbstraction
         if (output.StartsWith("Get-NetTCPConnection"))
             return [];
 
-        // regex to match ipv4
-        var ipv4Pattern = new Regex(@"^(?:[0-9]{1,3}\.){3}[0-9]{1,3}$");
-
         if (output.Contains('['))
         {
             var lines = JsonSerializerExtensions.DeserializeAnonymousType(output, new[] { new { LocalAddress = "", LocalPort = 0 } }, null);
             if (lines == null)
                 return [];
 
-            var ports = lines.Where((x) => !string.IsNullOrEmpty(x.LocalAddress) && (x.LocalAddress == "::" || ipv4Pattern.IsMatch(x.LocalAddress)))
+            var ports = lines.Where((x) => IsListed(x.LocalAddress))
                 .OrderBy((x) => x.LocalPort)
-                .Select((x) => (x.LocalAddress == "::" ? "0.0.0.0" : x.LocalAddress) + ":" + x.LocalPort).ToArray();
+                .Select((x) => ToEndpoint(x.LocalAddress, x.LocalPort)).ToArray();
 
             return ports;
         }
@@ -236,12 +230,27 @@ public partial class WindowsServiceAbstraction : ISystemServiceAbstraction
             // ConvertTo-Json emits a bare object for a single connection; it gets the same address
             // filter and :: mapping as a list.
             var connection = JsonSerializerExtensions.DeserializeAnonymousType(output, new { LocalAddress = "", LocalPort = 0 }, null);
-            if (connection == null || string.IsNullOrEmpty(connection.LocalAddress) || (connection.LocalAddress != "::" && !ipv4Pattern.IsMatch(connection.LocalAddress)))
+            if (connection == null || !IsListed(connection.LocalAddress))
                 return [];
 
-            return [$"{(connection.LocalAddress == "::" ? "0.0.0.0" : connection.LocalAddress)}:{connection.LocalPort}"];
+            return [ToEndpoint(connection.LocalAddress, connection.LocalPort)];
         }
     }
+
+    // regex to match ipv4
+    private static readonly Regex Ipv4Pattern = new(@"^(?:[0-9]{1,3}\.){3}[0-9]{1,3}$");
+
+    /// <summary>
+    /// Only IPv4 addresses and "::" are listed.
+    /// </summary>
+    private static bool IsListed(string address)
+        => !string.IsNullOrEmpty(address) && (address == "::" || Ipv4Pattern.IsMatch(address));
+
+    /// <summary>
+    /// "::" is shown as 0.0.0.0, e.g. "0.0.0.0:80".
+    /// </summary>
+    private static string ToEndpoint(string address, int port)
+        => (address == "::" ? "0.0.0.0" : address) + ":" + port;
 
     /// <summary>
     /// Ports are a comma-separated string; an equal existing rule is left alone, a different one is
