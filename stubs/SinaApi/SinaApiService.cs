@@ -147,9 +147,10 @@ namespace Sina.Api
             Change(doc =>
             {
                 string me = CurrentUid(doc);
-                if (Status(doc, id) == null || Statuses(doc).Any(s => (string)s.Attribute("uid") == me && (string)s.Attribute("repost") == id))
+                XElement status = Status(doc, id);
+                if (status == null || Statuses(doc).Any(s => (string)s.Attribute("uid") == me && (string)s.Attribute("repost") == id))
                     return;
-                result = AddStatus(doc, me, "//" + Status(doc, id).Value, new XAttribute("repost", id));
+                result = AddStatus(doc, me, "//" + status.Value, new XAttribute("repost", id));
             });
             return result;
         }
